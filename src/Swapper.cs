@@ -143,7 +143,10 @@ namespace RainCycler
             // passive lock neither stops it nor starts again.
             if (!body || !skill || !def) return;
             if (!instant && IsLocked(skill, row)) return;
-            if (def == skill.skillDef || !Options(user, body, skill, row, instant).Contains(def)) return;
+            // A remembered Heresy skill can already show on a new body, by the game's own override
+            // while ItemCountFix still held its item; it is applied again so that it stays ours.
+            bool again = instant && Borrowed(body, skill, def) >= 0;
+            if ((def == skill.skillDef && !again) || !Options(user, body, skill, row, instant).Contains(def)) return;
 
             bool now = row || instant || IsPeaceful();
             if (now)
@@ -267,10 +270,8 @@ namespace RainCycler
         private static void Apply(CharacterBody body, GenericSkill skill, SkillDef def)
         {
             pending.Remove(skill);
-            // The Heretic has these skills in its own families; only a borrowed one needs the
-            // override.
-            int heresy = HeresyIndex(body, skill);
-            if (heresy >= 0 && def == HeresyDef(heresy) && !InFamily(skill, def))
+            int heresy = Borrowed(body, skill, def);
+            if (heresy >= 0)
             {
                 // An override, as the game does it for the item, so the chosen skill stays on
                 // top of the slot's own; ItemCountFix makes the game see the item as held.
@@ -354,14 +355,22 @@ namespace RainCycler
             return heresyDefs[index];
         }
 
-        private static bool InFamily(GenericSkill skill, SkillDef def)
+        /// <summary>
+        /// The heresyNames index when def is the Heresy skill of the skill's slot and not one of
+        /// its own variants (the Heretic has them in its families), else -1.
+        /// </summary>
+        private static int Borrowed(CharacterBody body, GenericSkill skill, SkillDef def)
         {
-            if (!skill.skillFamily) return false;
-            foreach (SkillFamily.Variant variant in skill.skillFamily.variants)
+            int heresy = HeresyIndex(body, skill);
+            if (heresy < 0 || def != HeresyDef(heresy)) return -1;
+            if (skill.skillFamily)
             {
-                if (variant.skillDef == def) return true;
+                foreach (SkillFamily.Variant variant in skill.skillFamily.variants)
+                {
+                    if (variant.skillDef == def) return -1;
+                }
             }
-            return false;
+            return heresy;
         }
 
         private static void Prune<T>(Dictionary<GenericSkill, T> map)

@@ -243,8 +243,8 @@ namespace Host
                 TooltipProvider tip = t.GetComponentInChildren<TooltipProvider>(true);
                 if (tip)
                 {
-                    // An icon copy: its art is the image that carries the tooltip.
-                    Image art = tip.GetComponent<Image>() ?? image;
+                    // An icon copy: its art is the copied skill icon's IconImage.
+                    Image art = t.GetComponentsInChildren<Image>(true).FirstOrDefault(i => i.name == "IconImage") ?? image;
                     if (art && art.sprite) line += " sprite=" + art.sprite.name;
                     line += " title=\"" + Language.GetString(tip.titleToken ?? "") + "\"";
                     string body = tip.overrideBodyText ?? Language.GetString(tip.bodyToken ?? "");
@@ -285,17 +285,27 @@ namespace Host
             ModelSkinController skins = body.modelLocator.modelTransform.GetComponent<ModelSkinController>();
             if (skins) Console.WriteLine("skin: " + skins.currentSkinIndex + " " + Language.GetString(skins.skins[skins.currentSkinIndex].nameToken));
             Console.WriteLine("buffs: " + string.Join(", ", body.GetActiveBuffs().Select(b => BuffCatalog.GetBuffDef(b).name + (body.GetBuffCount(b) > 1 ? " x" + body.GetBuffCount(b) : ""))));
-            List<string> items = new List<string>();
-            for (int i = 0; i < ItemCatalog.itemCount; i++)
-            {
-                int n = body.inventory.GetItemCount((ItemIndex)i);
-                if (n > 0) items.Add(ItemCatalog.GetItemDef((ItemIndex)i).name + " x" + n);
-            }
-            Console.WriteLine("items: " + string.Join(", ", items));
+            Console.WriteLine("items: " + InventoryUi.Items(body.inventory));
             EquipmentDef equipment = EquipmentCatalog.GetEquipmentDef(body.inventory.GetEquipmentIndex());
             Console.WriteLine("equipment: " + (equipment ? equipment.name : "none"));
             Animator animator = body.modelLocator.modelTransform.GetComponentInChildren<Animator>();
             Console.WriteLine("fallen: " + (animator && !animator.enabled));
+        }
+
+        // The game's inventory display: asked from a type named like it, so RainCycler's item-count
+        // fix gives it the true count, as it does for the game's own inventory UI.
+        private static class InventoryUi
+        {
+            public static string Items(Inventory inventory)
+            {
+                List<string> items = new List<string>();
+                for (int i = 0; i < ItemCatalog.itemCount; i++)
+                {
+                    int n = inventory.GetItemCount((ItemIndex)i);
+                    if (n > 0) items.Add(ItemCatalog.GetItemDef((ItemIndex)i).name + " x" + n);
+                }
+                return string.Join(", ", items);
+            }
         }
 
         private static void ShowBones()
