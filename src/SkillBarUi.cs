@@ -2356,6 +2356,11 @@ namespace RainCycler
                 // layer, canvas and scale.
                 root = Object.Instantiate(template.gameObject, template.transform.parent);
                 root.name = option != null ? "RainCyclerOption" : skinProvider != null ? "RainCyclerSkin" : "PassiveSkillIcon";
+                // A key label on the template is not the copy's: no one would hide it.
+                foreach (Transform copied in root.GetComponentsInChildren<Transform>(true))
+                {
+                    if (copied.name == "RainCyclerKey") { Object.DestroyImmediate(copied.gameObject); }
+                }
                 SkillIcon source = root.GetComponent<SkillIcon>();
                 // Only components inside the copy are used. A reference pointing back into the
                 // HUD's original icon is rejected.

@@ -34,10 +34,6 @@ namespace RainCycler
         };
         private static readonly SkillDef[] heresyDefs = new SkillDef[4];
 
-        // The source of our Heresy overrides, apart from the game's own (which come from the
-        // body while it holds the item).
-        private static readonly object overrideSource = typeof(Swapper);
-
         private const string CommitSound = "Play_UI_item_land_command";
         private const string GetUpSound = "Play_char_land";
         private const string FlashSound = "Play_item_proc_crit_cooldown";
@@ -144,7 +140,7 @@ namespace RainCycler
             if (!body || !skill || !def) return;
             if (!instant && IsLocked(skill, row)) return;
             // A remembered Heresy skill can already show on a new body, by the game's own override
-            // while ItemCountFix still held its item; it is applied again so that it stays ours.
+            // while ItemCountFix still held its item; it is applied again so that it is tracked as chosen.
             bool again = instant && Borrowed(body, skill, def) >= 0;
             if ((def == skill.skillDef && !again) || !Options(user, body, skill, row, instant).Contains(def)) return;
 
@@ -273,9 +269,6 @@ namespace RainCycler
             int heresy = Borrowed(body, skill, def);
             if (heresy >= 0)
             {
-                // An override, as the game does it for the item, so the chosen skill stays on
-                // top of the slot's own; ItemCountFix makes the game see the item as held.
-                skill.SetSkillOverride(overrideSource, def, GenericSkill.SkillOverridePriority.Replacement);
                 heresyOn[skill] = heresy;
                 if (CountItem(body, heresyNames[heresy]) == 0)
                 {
@@ -286,6 +279,9 @@ namespace RainCycler
                         ItemCountFix.Target = body.inventory;
                     }
                 }
+                // The game puts the Heresy skill on the slot itself at its next inventory check,
+                // now that ItemCountFix shows it the item as held, and keeps it there.
+                CallOn(body, "OnInventoryChanged");
                 return;
             }
             LeaveHeresy(body, skill);
@@ -297,12 +293,11 @@ namespace RainCycler
             int heresy;
             if (!heresyOn.TryGetValue(skill, out heresy)) return;
             heresyOn.Remove(skill);
-            skill.UnsetSkillOverride(overrideSource, HeresyDef(heresy), GenericSkill.SkillOverridePriority.Replacement);
             ItemIndex item = ItemCatalog.FindItemIndex(heresyNames[heresy]);
             if (item != ItemIndex.None) ItemCountFix.Items.Remove((int)item);
             if (ItemCountFix.Items.Count == 0) ItemCountFix.Clear();
-            // The game set its own override while the item read as held; a fresh inventory
-            // check drops it again when the item is really gone.
+            // A fresh inventory check drops the game's Heresy skill again when the item is really
+            // gone.
             CallOn(body, "OnInventoryChanged");
         }
 

@@ -239,6 +239,8 @@ namespace Host
                 }
                 TMP_Text text = t.GetComponentInChildren<TMP_Text>(true);
                 if (text && !string.IsNullOrEmpty(text.text)) line += " text=\"" + text.text.Replace("\n", " / ") + "\" alpha=" + F(text.color.a);
+                // Its other shown texts (a stage card's subtitle), by name.
+                foreach (TMP_Text more in t.GetComponentsInChildren<TMP_Text>()) if (more != text && more.transform.parent == t && !string.IsNullOrEmpty(more.text)) line += " " + more.name + "=\"" + more.text + "\" alpha=" + F(more.color.a);
                 Image image = t.GetComponent<Image>();
                 TooltipProvider tip = t.GetComponentInChildren<TooltipProvider>(true);
                 if (tip)
@@ -256,6 +258,7 @@ namespace Host
                 }
                 CanvasGroup group = t.GetComponent<CanvasGroup>();
                 if (group) line += " group=" + F(group.alpha);
+                if (text && !string.IsNullOrEmpty(text.text)) line += " color=" + text.color;
                 Console.WriteLine(line);
             }
         }
@@ -290,6 +293,13 @@ namespace Host
             Console.WriteLine("equipment: " + (equipment ? equipment.name : "none"));
             Animator animator = body.modelLocator.modelTransform.GetComponentInChildren<Animator>();
             Console.WriteLine("fallen: " + (animator && !animator.enabled));
+            // Other bodies (summons such as the Healing Core).
+            foreach (CharacterBody other in CharacterBody.readOnlyInstancesList.Where(b => b && b != body))
+            {
+                EquipmentDef eq = other.inventory ? EquipmentCatalog.GetEquipmentDef(other.inventory.GetEquipmentIndex()) : null;
+                Console.WriteLine("other: " + other.name + " health=" + F(other.healthComponent.health) + " equipment=" + (eq ? eq.name : "none")
+                    + " buffs=" + string.Join(",", other.GetActiveBuffs().Select(b => BuffCatalog.GetBuffDef(b).name)));
+            }
         }
 
         // The game's inventory display: asked from a type named like it, so RainCycler's item-count
