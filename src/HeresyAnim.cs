@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using HarmonyLib;
 using RoR2;
-using RoR2.Skills;
 
 namespace RainCycler
 {
@@ -12,14 +11,6 @@ namespace RainCycler
     /// </summary>
     internal static class HeresyAnim
     {
-        private static readonly string[] heresyNames = new[]
-        {
-            "LunarPrimaryReplacement", "LunarSecondaryReplacement",
-            "LunarUtilityReplacement", "LunarSpecialReplacement",
-        };
-        // Filled on first need; a name the catalog lacks is looked up again later.
-        private static readonly SkillDef[] heresyDefs = new SkillDef[4];
-
         public static void Install()
         {
             try
@@ -44,7 +35,7 @@ namespace RainCycler
             if (!__result || !__instance) return;
             try
             {
-                if (!IsHeresy(__instance.skillDef)) return;
+                if (!Swapper.IsHeresy(__instance.skillDef)) return;
                 CharacterBody body = __instance.characterBody;
                 // The Heretic's own kit is Heresy; only borrowed Heresy skills loosen the bones.
                 if (!body || !body.skillLocator || body.name.StartsWith("HereticBody")) return;
@@ -54,21 +45,6 @@ namespace RainCycler
             {
                 // A failure here must never break the skill use itself.
             }
-        }
-
-        private static bool IsHeresy(SkillDef def)
-        {
-            if (!def) return false;
-            for (int i = 0; i < heresyDefs.Length; i++)
-            {
-                if (!heresyDefs[i])
-                {
-                    int index = SkillCatalog.FindSkillIndexByName(heresyNames[i]);
-                    if (index >= 0) heresyDefs[i] = SkillCatalog.GetSkillDef(index);
-                }
-                if (heresyDefs[i] && heresyDefs[i] == def) return true;
-            }
-            return false;
         }
     }
 }

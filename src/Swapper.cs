@@ -270,15 +270,7 @@ namespace RainCycler
             if (heresy >= 0)
             {
                 heresyOn[skill] = heresy;
-                if (CountItem(body, heresyNames[heresy]) == 0)
-                {
-                    ItemIndex item = ItemCatalog.FindItemIndex(heresyNames[heresy]);
-                    if (item != ItemIndex.None)
-                    {
-                        ItemCountFix.Items.Add((int)item);
-                        ItemCountFix.Target = body.inventory;
-                    }
-                }
+                KeepItemFix(body);
                 // The game puts the Heresy skill on the slot itself at its next inventory check,
                 // now that ItemCountFix shows it the item as held, and keeps it there.
                 CallOn(body, "OnInventoryChanged");
@@ -290,12 +282,8 @@ namespace RainCycler
 
         private static void LeaveHeresy(CharacterBody body, GenericSkill skill)
         {
-            int heresy;
-            if (!heresyOn.TryGetValue(skill, out heresy)) return;
-            heresyOn.Remove(skill);
-            ItemIndex item = ItemCatalog.FindItemIndex(heresyNames[heresy]);
-            if (item != ItemIndex.None) ItemCountFix.Items.Remove((int)item);
-            if (ItemCountFix.Items.Count == 0) ItemCountFix.Clear();
+            if (!heresyOn.Remove(skill)) return;
+            KeepItemFix(body);
             // A fresh inventory check drops the game's Heresy skill again when the item is really
             // gone.
             CallOn(body, "OnInventoryChanged");
@@ -338,6 +326,16 @@ namespace RainCycler
         {
             if (!body || !body.skillLocator) return -1;
             return Array.IndexOf(heresySlots, body.skillLocator.FindSkillSlot(skill));
+        }
+
+        // Whether def is one of the four Heresy skills.
+        public static bool IsHeresy(SkillDef def)
+        {
+            for (int i = 0; i < heresyNames.Length; i++)
+            {
+                if (def && HeresyDef(i) == def) return true;
+            }
+            return false;
         }
 
         private static SkillDef HeresyDef(int index)
