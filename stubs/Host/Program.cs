@@ -248,9 +248,7 @@ namespace Host
                     // An icon copy: its art is the copied skill icon's IconImage.
                     Image art = t.GetComponentsInChildren<Image>(true).FirstOrDefault(i => i.name == "IconImage") ?? image;
                     if (art && art.sprite) line += " sprite=" + art.sprite.name;
-                    line += " title=\"" + Language.GetString(tip.titleToken ?? "") + "\"";
-                    string body = tip.overrideBodyText ?? Language.GetString(tip.bodyToken ?? "");
-                    line += " body=\"" + body.Replace("\n", " / ") + "\"";
+                    line += " title=\"" + tip.titleText + "\" body=\"" + tip.bodyText.Replace("\n", " / ") + "\"";
                 }
                 else if (image)
                 {

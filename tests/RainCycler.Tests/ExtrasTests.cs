@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -12,12 +11,8 @@ namespace RainCycler.Tests
         // A settings folder with every Priviza module on and the first-start question answered.
         private static string Enabled()
         {
-            string dir = HostRun.NewDir();
-            Directory.CreateDirectory(Path.Combine(dir, "config"));
-            File.WriteAllText(Path.Combine(dir, "config", "local.garletia.cfg"),
-                "[Priviza - Modules]\nCore and Battery Items Give Buffs = true\nArtifact Key Gives Buffs = true\n"
+            return HostRun.DirWithConfig("[Priviza - Modules]\nCore and Battery Items Give Buffs = true\nArtifact Key Gives Buffs = true\n"
                 + "Her Approval = true\nFloppy Bones = true\n[Setup]\nFirstRunQuestionAnswered = true\n");
-            return dir;
         }
 
         private static string Run(string script)

@@ -53,6 +53,15 @@ namespace RainCycler.Tests
             return File.ReadAllText(Path.Combine(dir, "config", "local.garletia.cfg"));
         }
 
+        // A fresh folder whose settings file already holds these lines.
+        public static string DirWithConfig(string text)
+        {
+            string dir = NewDir();
+            Directory.CreateDirectory(Path.Combine(dir, "config"));
+            File.WriteAllText(Path.Combine(dir, "config", "local.garletia.cfg"), text);
+            return dir;
+        }
+
         // The lines that start with a prefix, such as "hud: RainCyclerSkin".
         public static string[] Lines(string output, string prefix)
         {

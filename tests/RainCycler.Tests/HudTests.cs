@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -44,9 +43,7 @@ namespace RainCycler.Tests
         [Fact]
         public void SettingsOffHideRowAndCard()
         {
-            string dir = HostRun.NewDir();
-            Directory.CreateDirectory(Path.Combine(dir, "config"));
-            File.WriteAllText(Path.Combine(dir, "config", "local.garletia.cfg"),
+            string dir = HostRun.DirWithConfig(
                 "[SkillCycler - UI]\nShow Passive Row = false\n[SkillCycler - Modules]\nStage Names and Seer Quotes = false\n");
             string output = HostRun.Run("run Acrid\nscene bazaar\nwait 4\nshow hud\n", dir);
             Assert.Single(Active(output, "RainCyclerSkin"));

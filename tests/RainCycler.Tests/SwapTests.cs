@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -12,10 +11,7 @@ namespace RainCycler.Tests
         // A fresh folder whose settings file already holds these [SkillCycler - Rules] lines.
         private static string DirWith(string rules)
         {
-            string dir = HostRun.NewDir();
-            Directory.CreateDirectory(Path.Combine(dir, "config"));
-            File.WriteAllText(Path.Combine(dir, "config", "local.garletia.cfg"), "[SkillCycler - Rules]\n" + rules + "\n");
-            return dir;
+            return HostRun.DirWithConfig("[SkillCycler - Rules]\n" + rules + "\n");
         }
 
         private static int Count(string output, string prefix)

@@ -127,11 +127,6 @@ namespace BepInEx.Logging
             StandIn.Print("[" + level.ToString().PadRight(7) + ":" + SourceName + "] " + data);
         }
 
-        public void LogError(object data)
-        {
-            Log(LogLevel.Error, data);
-        }
-
         public void LogWarning(object data)
         {
             Log(LogLevel.Warning, data);
@@ -140,11 +135,6 @@ namespace BepInEx.Logging
         public void LogInfo(object data)
         {
             Log(LogLevel.Info, data);
-        }
-
-        public void LogDebug(object data)
-        {
-            Log(LogLevel.Debug, data);
         }
     }
 }

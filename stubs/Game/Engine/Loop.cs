@@ -126,8 +126,6 @@ namespace UnityEngine
 
         public static bool GetKeyDown(KeyCode key) => down.Contains(key);
 
-        public static bool GetKey(KeyCode key) => down.Contains(key);
-
         public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
 
         internal static void BeginFrame()
@@ -444,12 +442,9 @@ namespace UnityEngine
             {
                 m.Invoke(b, null);
             }
-            catch (TargetInvocationException e)
-            {
-                Report(e.InnerException ?? e);
-            }
             catch (Exception e)
             {
+                // Report unwraps the invocation wrapper.
                 Report(e);
             }
         }

@@ -237,8 +237,6 @@ namespace UnityEngine
 
         public static Color white => new Color(1f, 1f, 1f, 1f);
 
-        public static Color black => new Color(0f, 0f, 0f, 1f);
-
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public static Color Lerp(Color x, Color y, float t)
@@ -412,7 +410,7 @@ namespace UnityEngine
         }
     }
 
-    // Evaluated piecewise linearly between keys (the callers only hand curves on).
+    // Holds its keys; the callers only hand curves on to DynamicBone.
     public class AnimationCurve
     {
         public Keyframe[] keys;
@@ -420,32 +418,6 @@ namespace UnityEngine
         public AnimationCurve(params Keyframe[] keys)
         {
             this.keys = keys ?? new Keyframe[0];
-            Array.Sort(this.keys, (p, q) => p.time.CompareTo(q.time));
-        }
-
-        public int length => keys.Length;
-
-        public float Evaluate(float time)
-        {
-            if (keys.Length == 0)
-            {
-                return 0f;
-            }
-            if (time <= keys[0].time)
-            {
-                return keys[0].value;
-            }
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (time <= keys[i].time)
-                {
-                    Keyframe p = keys[i - 1];
-                    Keyframe q = keys[i];
-                    float span = q.time - p.time;
-                    return span <= 0f ? q.value : p.value + (q.value - p.value) * (time - p.time) / span;
-                }
-            }
-            return keys[keys.Length - 1].value;
         }
     }
 

@@ -23,8 +23,6 @@ namespace UnityEngine
             set { objectName = value ?? ""; }
         }
 
-        internal bool IsDestroyed => destroyed;
-
         // A destroyed object still exists as a reference but counts as null, as in Unity.
         internal static bool IsNull(Object o) => ReferenceEquals(o, null) || o.destroyed;
 

@@ -35,7 +35,6 @@ namespace TMPro
 
     public class TMP_FontAsset : ScriptableObject
     {
-        public Material material { get; set; }
     }
 
     public class TMP_Text : Graphic

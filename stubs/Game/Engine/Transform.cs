@@ -65,8 +65,6 @@ namespace UnityEngine
 
         public int childCount => children.Count;
 
-        public Transform GetChild(int index) => children[index];
-
         public Vector3 TransformPoint(Vector3 point)
         {
             Vector3 inParent = localPosition + localRot * Vector3.Scale(localScl, point);

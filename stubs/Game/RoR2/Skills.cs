@@ -39,11 +39,6 @@ namespace RoR2.Skills
     {
         private static SkillDef[] defs = new SkillDef[0];
 
-        public static IEnumerable<SkillDef> allSkillDefs
-        {
-            get { return defs; }
-        }
-
         public static SkillDef GetSkillDef(int skillIndex)
         {
             return skillIndex >= 0 && skillIndex < defs.Length ? defs[skillIndex] : null;
@@ -113,11 +108,6 @@ namespace RoR2
         private SkillDef currentDef;
         private List<SkillOverride> overrides;
         private float rechargeStopwatch;
-
-        public SkillDef baseSkill
-        {
-            get { return baseSkillDef; }
-        }
 
         public SkillDef skillDef
         {

@@ -44,17 +44,6 @@ namespace RoR2
             get { return new List<SimpleDialogBox>(SimpleDialogBox.instancesList); }
         }
 
-        public static IEnumerable<string> SurvivorNames
-        {
-            get
-            {
-                foreach (Survivor s in Content.Survivors)
-                {
-                    yield return s.Name;
-                }
-            }
-        }
-
         // The game's start: content, the application, the local user, the HUD, then the title.
         public static void Boot()
         {
