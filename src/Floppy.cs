@@ -316,6 +316,19 @@ namespace RainCycler
         {
             LocalUser user = LocalUserManager.GetFirstLocalUser();
             bool isPlayer = user != null && user.cachedBody == body;
+            // The void elite buff counts only when it turns on more than 1.5s
+            // after the body was first seen, and then for 1.5s. Tracked before the other checks
+            // can return, so a switch made while one of them holds is not seen again later.
+            float now = Time.time;
+            var voidBf = Swapper.BuffIndexOf("EliteVoid");
+            bool v = Swapper.HasBuff(body, voidBf);
+            // A body not seen before counts as having had no void buff.
+            hadVoid.TryGetValue(body, out bool was);
+            hadVoid[body] = v;
+            if (!firstSeen.ContainsKey(body)) firstSeen[body] = now;
+            // Only the switch from off to on counts, so a body that spawns with the buff never
+            // triggers it.
+            if (v && !was && now - firstSeen[body] > 1.5f) voidUntil[body] = now + 1.5f;
             // Any one of the buffs is enough.
             foreach (string name in buffs)
             {
@@ -330,18 +343,6 @@ namespace RainCycler
             }
             // A Goobo clone at half health or less.
             if (IsGooboClone(body) && body.healthComponent && body.healthComponent.combinedHealthFraction < 0.5f) return true;
-            // The void elite buff counts only when it turns on more than 1.5s
-            // after the body was first seen, and then for 1.5s.
-            float now = Time.time;
-            var voidBf = Swapper.BuffIndexOf("EliteVoid");
-            bool v = Swapper.HasBuff(body, voidBf);
-            // A body not seen before counts as having had no void buff.
-            hadVoid.TryGetValue(body, out bool was);
-            hadVoid[body] = v;
-            if (!firstSeen.ContainsKey(body)) firstSeen[body] = now;
-            // Only the switch from off to on counts, so a body that spawns with the buff never
-            // triggers it.
-            if (v && !was && now - firstSeen[body] > 1.5f) voidUntil[body] = now + 1.5f;
             if (voidUntil.TryGetValue(body, out float u) && now < u) return true;
             return false;
         }
@@ -407,6 +408,8 @@ namespace RainCycler
             foreach (CharacterBody b in hadVoid.Keys) if (!b && (deadVoid == null || !deadVoid.Contains(b))) (deadVoid ?? (deadVoid = new List<CharacterBody>())).Add(b);
             foreach (CharacterBody b in firstSeen.Keys) if (!b && (deadVoid == null || !deadVoid.Contains(b))) (deadVoid ?? (deadVoid = new List<CharacterBody>())).Add(b);
             if (deadVoid != null) foreach (CharacterBody b in deadVoid) { voidUntil.Remove(b); hadVoid.Remove(b); firstSeen.Remove(b); }
+            // Holds too: HeresyStrength only sees live bodies, so a gone body's hold would stay.
+            foreach (CharacterBody b in new List<CharacterBody>(holds.Keys)) if (!b) holds.Remove(b);
         }
     }
 }

@@ -438,9 +438,10 @@ namespace RainCycler
             }
             else if (state != null)
             {
-                // All three buffs are taken away whatever phase the key was in.
+                // Only the buffs of the phase the key was in are taken away, so the same buffs
+                // from elsewhere (a banner ward, the death affix) stay.
                 keyStates.Remove(body);
-                foreach (string id in new[] { "Weak", "Ethereal", "Warbanner" })
+                foreach (string id in state.Second ? new[] { "Ethereal", "Warbanner" } : new[] { "Weak" })
                 {
                     Swapper.TakeBuff(body, Swapper.BuffIndexOf(id));
                 }

@@ -1498,9 +1498,9 @@ namespace RainCycler
             stageSub.ForceMeshUpdate();
             float subWidth = stageSub.preferredWidth + 4f;
             stageSub.rectTransform.sizeDelta = new Vector2(subWidth, 20f);
-            float groupCenter = -iconWidth * 0.5f + stageText.preferredWidth * 0.5f;
+            float nameCenter = -iconWidth * 0.5f;
             // Centered under the name text alone, 19 units down.
-            stageSub.rectTransform.anchoredPosition = new Vector2(groupCenter - subWidth * 0.5f, -19f);
+            stageSub.rectTransform.anchoredPosition = new Vector2(nameCenter, -19f);
         }
 
         // The Seer's quote by the skill row: shown for a few seconds after

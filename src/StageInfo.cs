@@ -61,6 +61,7 @@ namespace RainCycler
 
         // A buff icon by name, search-with-cache.
         private static readonly Dictionary<string, Sprite> buffIcons = new Dictionary<string, Sprite>();
+        private static readonly Dictionary<ExpansionDef, Sprite> expansionIcons = new Dictionary<ExpansionDef, Sprite>();
 
         // ---------------------------------------------------------------- entry
 
@@ -328,7 +329,12 @@ namespace RainCycler
         private static Sprite IconOf(ExpansionDef e)
         {
             if (!e) { return null; }
-            return e.iconSprite ? e.iconSprite : FromReference(e, "iconSpriteReference");
+            if (e.iconSprite) { return e.iconSprite; }
+            // Kept per expansion like buff icons, so each stage entry does not load the reference
+            // and build a sprite again; a miss is tried again next time.
+            Sprite cached;
+            if (!expansionIcons.TryGetValue(e, out cached) || !cached) { cached = expansionIcons[e] = FromReference(e, "iconSpriteReference"); }
+            return cached;
         }
 
         private static Sprite ItemIcon(string item)
