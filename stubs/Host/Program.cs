@@ -240,13 +240,7 @@ namespace Host
                 TMP_Text text = t.GetComponentInChildren<TMP_Text>(true);
                 if (text && !string.IsNullOrEmpty(text.text)) line += " text=\"" + text.text.Replace("\n", " / ") + "\" alpha=" + F(text.color.a);
                 // Its other shown texts (a stage card's subtitle), by name.
-                // Their horizontal centres close the line: the first text's, then each other's.
-                string centres = "";
-                foreach (TMP_Text more in t.GetComponentsInChildren<TMP_Text>()) if (more != text && more.transform.parent == t && !string.IsNullOrEmpty(more.text))
-                {
-                    line += " " + more.name + "=\"" + more.text + "\" alpha=" + F(more.color.a);
-                    centres += "," + F(ScreenRect(more.rectTransform).center.x);
-                }
+                foreach (TMP_Text more in t.GetComponentsInChildren<TMP_Text>()) if (more != text && more.transform.parent == t && !string.IsNullOrEmpty(more.text)) line += " " + more.name + "=\"" + more.text + "\" alpha=" + F(more.color.a);
                 Image image = t.GetComponent<Image>();
                 TooltipProvider tip = t.GetComponentInChildren<TooltipProvider>(true);
                 if (tip)
@@ -263,7 +257,6 @@ namespace Host
                 CanvasGroup group = t.GetComponent<CanvasGroup>();
                 if (group) line += " group=" + F(group.alpha);
                 if (text && !string.IsNullOrEmpty(text.text)) line += " color=" + text.color;
-                if (centres.Length > 0) line += " centres=" + F(ScreenRect(text.rectTransform).center.x) + centres;
                 Console.WriteLine(line);
             }
         }

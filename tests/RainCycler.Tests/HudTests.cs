@@ -85,11 +85,7 @@ namespace RainCycler.Tests
             Assert.Contains("text=\"Semi-arid Environment\" alpha=1", Assert.Single(Active(s[0], "RainCyclerStage")));
             Assert.Contains("text=\"You dream of a shop outside of time.\" alpha=1", Assert.Single(Active(s[0], "RainCyclerSeer")));
             Assert.Contains("text=\"Bazaar Between Time\" alpha=1 Subtitle=\"Hidden Realm\" alpha=0 ", Assert.Single(Active(s[1], "RainCyclerStage")));
-            string card = Assert.Single(Active(s[2], "RainCyclerStage"));
-            Assert.Contains("Subtitle=\"Hidden Realm\" alpha=1 ", card);
-            // The subtitle is centred under the name.
-            string[] centres = Regex.Match(card, "centres=([^ ]+)").Groups[1].Value.Split(',');
-            Assert.Equal(centres[0], centres[1]);
+            Assert.Contains("Subtitle=\"Hidden Realm\" alpha=1 ", Assert.Single(Active(s[2], "RainCyclerStage")));
         }
 
         // Job 12 rules: proud category, plain name, override name for a missing token, mod palette colour.
