@@ -329,6 +329,8 @@ namespace RainCycler
             // Only the switch from off to on counts, so a body that spawns with the buff never
             // triggers it.
             if (v && !was && now - firstSeen[body] > 1.5f) voidUntil[body] = now + 1.5f;
+            // The Goobo hit is read here too, so a jump made while another effect holds is seen.
+            bool gooboHit = body.inventory && HasGoobo(body) && Time.time < HitUntil(body);
             // Any one of the buffs is enough.
             foreach (string name in buffs)
             {
@@ -339,7 +341,7 @@ namespace RainCycler
             if (body.inventory)
             {
                 if (Swapper.CountItem(body, "SlipperyGround") > 0) return true;
-                if (HasGoobo(body) && Time.time < HitUntil(body)) return true;
+                if (gooboHit) return true;
             }
             // A Goobo clone at half health or less.
             if (IsGooboClone(body) && body.healthComponent && body.healthComponent.combinedHealthFraction < 0.5f) return true;

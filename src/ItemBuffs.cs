@@ -438,8 +438,9 @@ namespace RainCycler
             }
             else if (state != null)
             {
-                // Only the buffs of the phase the key was in are taken away, so the same buffs
-                // from elsewhere (a banner ward, the death affix) stay.
+                // Only the buffs of the phase the key was in are taken away, so one it did not
+                // give (a ward's Warbanner in the first phase, the death affix's Weak in the
+                // second) stays.
                 keyStates.Remove(body);
                 foreach (string id in state.Second ? new[] { "Ethereal", "Warbanner" } : new[] { "Weak" })
                 {
